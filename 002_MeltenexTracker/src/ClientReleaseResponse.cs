@@ -1,0 +1,8 @@
+using System.ComponentModel.DataAnnotations;
+
+namespace Meltenex.Tracker;
+
+/// <summary>
+/// Release-Manifest für den Client.
+/// </summary>
+public sealed record ClientReleaseResponse(string Version, string DownloadUrl, string Sha256);

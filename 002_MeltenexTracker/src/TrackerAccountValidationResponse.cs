@@ -1,0 +1,8 @@
+using System.ComponentModel.DataAnnotations;
+
+namespace Meltenex.Tracker;
+
+/// <summary>
+/// Antwort beim Validieren eines vom Client gegebenen Accountnamens.
+/// </summary>
+public sealed record TrackerAccountValidationResponse(bool Registered);
