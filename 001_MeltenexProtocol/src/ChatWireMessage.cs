@@ -16,6 +16,7 @@ public sealed record ChatWireMessage(
     private const string HandshakePrefix = "<ZATC><";
     private const string CloseMessage = "<ZATX>";
     private const string NewLine = "\r\n";
+    private const string NicknameEnd = " :" + NewLine;
 
     public static string BuildHandshake(string userId, string rendezvousToken = "")
         => HandshakePrefix + MeltenexIdPart(userId)
@@ -24,7 +25,7 @@ public sealed record ChatWireMessage(
     public static string BuildTyping() => TypingCharacter.ToString();
     public static string BuildClose() => CloseMessage;
     public static string BuildMessage(string nickname, string text)
-        => MessagePrefix + nickname.Trim() + " :" + NewLine + text.Replace(NewLine, "$ZATY", StringComparison.Ordinal) + "$";
+        => MessagePrefix + nickname.Trim() + NicknameEnd + text.Replace(NewLine, "$ZATY", StringComparison.Ordinal) + "$";
 
     public static bool TryParse(string wireText, out ChatWireMessage message)
     {
@@ -70,9 +71,9 @@ public sealed record ChatWireMessage(
             return false;
         }
 
-        // Drops the "ZATY" prefix and the closing "$"; the nickname ends at the first CRLF.
+        // Drops the "ZATY" prefix and the closing "$"; the nickname ends at the first " :" + CRLF.
         var body = wireText[MessagePrefix.Length..^1];
-        var separator = body.IndexOf(NewLine, StringComparison.Ordinal);
+        var separator = body.IndexOf(NicknameEnd, StringComparison.Ordinal);
         if (separator < 0)
         {
             return false;
@@ -82,7 +83,7 @@ public sealed record ChatWireMessage(
             ChatWireMessageKind.Message,
             string.Empty,
             body[..separator].Trim(),
-            body[(separator + NewLine.Length)..].Replace("$ZATY", NewLine, StringComparison.Ordinal));
+            body[(separator + NicknameEnd.Length)..].Replace("$ZATY", NewLine, StringComparison.Ordinal));
         return true;
     }
 

@@ -95,24 +95,22 @@ public sealed record PresenceMessage(
     public static bool TryParsePlainText(string plainText, out PresenceMessage? message)
     {
         message = null;
-        // Ten characters cover the prefix check and the fixed status and icon positions read
-        // below.
-        if (plainText.Length < 10)
+        // Requests carry the eight-character "MELTENEX" and responses the six-character "MEDVEE";
+        // the network kind, status and two icon characters follow whichever prefix it is.
+        string? prefix = plainText.StartsWith("MELTENEX", StringComparison.Ordinal) ? "MELTENEX"
+            : plainText.StartsWith("MEDVEE", StringComparison.Ordinal) ? "MEDVEE"
+            : null;
+        if (prefix is null || plainText.Length < prefix.Length + 4)
         {
             return false;
         }
 
-        string prefix = plainText[..6];
-        if (prefix != "MELTENEX" && prefix != "MEDVEE")
-        {
-            return false;
-        }
-
+        int fields = prefix.Length;
         message = new PresenceMessage(
             prefix,
-            plainText[6],
-            plainText[7],
-            plainText.Substring(8, 2),
+            plainText[fields],
+            plainText[fields + 1],
+            plainText.Substring(fields + 2, 2),
             ExtractTaggedValue(plainText, 'A'),
             ExtractTaggedValue(plainText, 'B'),
             ExtractTaggedValue(plainText, 'C'),
