@@ -86,7 +86,7 @@ public static class CommunityDashboardProtection
         }
     }
 
-    private static bool FixedTimeEquals(string supplied, string expected)
+    internal static bool FixedTimeEquals(string supplied, string expected)
     {
         byte[] suppliedHash = SHA256.HashData(Encoding.UTF8.GetBytes(supplied));
         byte[] expectedHash = SHA256.HashData(Encoding.UTF8.GetBytes(expected));
