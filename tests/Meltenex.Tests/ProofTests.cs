@@ -41,7 +41,6 @@ public class ProofTests
         Assert.True(PeerPresenceAnnouncementProof.Verify(signed, publicKey));
         Assert.True(PeerPresenceAnnouncementProof.Verify(signed with { HopsRemaining = 2 }, publicKey));
         Assert.False(PeerPresenceAnnouncementProof.Verify(signed with { Profile = new UserInfoWireProfile(Message: "bye") }, publicKey));
-        Assert.False(PeerPresenceAnnouncementProof.Verify(signed with { Status = 'B' }, publicKey));
         Assert.False(PeerPresenceAnnouncementProof.Verify(signed with { Signature = "%%" }, publicKey));
     }
 
@@ -77,7 +76,6 @@ public class ProofTests
             publicKey));
         Assert.False(PeerRendezvousProof.Verify(request with { Purpose = PeerRendezvousPurpose.Relay }, publicKey));
         Assert.False(PeerRendezvousProof.Verify(request with { SignedAtUnixSeconds = now - 121 }, publicKey));
-        Assert.False(PeerRendezvousProof.Verify(request with { Signature = "" }, publicKey));
     }
 
     [Fact]

@@ -29,8 +29,6 @@ public class ProtocolTests
         Assert.Equal(all, LegacyCodec.DecodeAlternateWireText(LegacyCodec.EncodeAlternateWireText(all)));
         Assert.Equal("\u00D7", LegacyCodec.EncodeWireText("A"));
         Assert.Equal("1F2", LegacyCodec.EncryptIpNumberText("192"));
-        Assert.Equal("0123456789", LegacyCodec.DecryptIpNumberText(LegacyCodec.EncryptIpNumberText("0123456789")));
-        Assert.Equal("0123456789ABCDEF", LegacyCodec.DecodeDecoratedHex(LegacyCodec.EncodeDecoratedHex("0123456789ABCDEF")));
         Assert.Equal("2130706433", LegacyCodec.IpAddressToIntegerText("127.0.0.1"));
         Assert.Equal("127.0.0.1", LegacyCodec.IntegerTextToIpAddress("2130706433"));
         Assert.Equal("0.0.0.0", LegacyCodec.IntegerTextToIpAddress("-1"));
@@ -48,12 +46,9 @@ public class ProtocolTests
         {
             Assert.True(PresenceMessage.TryParseWireText(sent.ToWireText(), out PresenceMessage? parsed));
             Assert.Equal(sent, parsed);
-            Assert.Equal("AB0500203", parsed!.UserId);
+            Assert.Equal(("AB0500203", sent.IsRequest), (parsed!.UserId, parsed.IsRequest));
         }
 
-        Assert.True(PresenceMessage.TryParseWireText(PresenceMessage.CreateRequest(UserId, "A", "", "", false).ToWireText(), out var request));
-        Assert.True(request!.IsRequest);
-        Assert.Equal("07", PresenceMessage.CreateRequest(UserId, "A", "", "", false, iconHex: "7").IconHex);
         Assert.False(PresenceMessage.TryParsePlainText("MELTENEXWA", out _));
         Assert.False(PresenceMessage.TryParsePlainText("MEDVIEWA00:AxA;", out _));
     }

@@ -56,6 +56,19 @@ internal sealed class TestTracker(string contentRoot, params (string Key, string
         => Post<PeerCandidateSet>("/api/peers/register", new PeerCandidateRegistration(
             userId, Password, [new("h1", PeerTransportProtocol.Udp, "127.0.0.1", port, PeerCandidateType.Host, 10)],
             userId[10..], RelayAvailable: relay));
+
+    public static PeerIdentityRegistration Identity(string userId, ECDsa key, string publicKey)
+        => new(userId, Password, publicKey, "agree", TestKeys.Sign(key, PeerIdentityProof.CreatePayload(userId, publicKey, "agree")));
+
+    /// <summary>
+    /// Registers an identity for the user and answers its signing key.
+    /// </summary>
+    public async Task<ECDsa> Pin(string userId)
+    {
+        var (key, publicKey) = TestKeys.Create();
+        await Post<PeerPublicIdentity>("/api/identity/register", Identity(userId, key, publicKey));
+        return key;
+    }
 }
 
 /// <summary>
