@@ -17,13 +17,13 @@ public static class ExploreProtocol
 
     /// <summary>
     /// Layout is 9-character id, "X?", two hex digits for the root, then the path; e.g. root 10
-    /// gives "...X?0A". A rootId above 255 writes more digits and won't parse back.
+    /// gives "...X?0A". A rootId outside 0-255 has no two-digit form and is refused.
     /// </summary>
     public static string BuildRequest(
         string userId,
         int rootId = 0,
         string relativePath = "")
-        => MeltenexIdPart(userId) + "X?" + rootId.ToString("X2", CultureInfo.InvariantCulture)
+        => MeltenexIdPart(userId) + "X?" + RootHex(rootId)
            + relativePath;
 
     public static bool TryParseRequest(string requestText, out ExploreRequest request)
@@ -56,7 +56,7 @@ public static class ExploreProtocol
         foreach (var root in roots)
         {
             lines.Add((root.IsPrivate ? "<P>?" : "<R>?")
-                      + root.Id.ToString("X2", CultureInfo.InvariantCulture)
+                      + RootHex(root.Id)
                       + root.Name);
         }
 
@@ -172,6 +172,15 @@ public static class ExploreProtocol
         var value = userId.Trim();
         return value.Length < 9 ? value : value[..9];
     }
+
+    /// <summary>
+    /// A root travels as two hex digits, so an id outside 0-255 is refused rather than written
+    /// with more digits that a reader would take for another root.
+    /// </summary>
+    internal static string RootHex(int rootId) =>
+        rootId is >= 0 and <= 255
+            ? rootId.ToString("X2", CultureInfo.InvariantCulture)
+            : throw new ArgumentOutOfRangeException(nameof(rootId), rootId, "A root id is one byte on the wire.");
 
     public static string BuildReverseReady(string userId, string token)
         => ReverseReadyPrefix + MeltenexIdPart(userId) + "|" + token;

@@ -15,7 +15,7 @@ public sealed record FileDownloadRequest(
     /// part is added only when a hash is set.
     /// </summary>
     public string ToWireText() =>
-        $"<{MeltenexIdPart(UserId)}><DWL>?{RootId.ToString("X2", CultureInfo.InvariantCulture)}<F>{RelativePath}</F><Z>{Offset.ToString(CultureInfo.InvariantCulture)}</Z>" +
+        $"<{MeltenexIdPart(UserId)}><DWL>?{ExploreProtocol.RootHex(RootId)}<F>{RelativePath}</F><Z>{Offset.ToString(CultureInfo.InvariantCulture)}</Z>" +
         (string.IsNullOrWhiteSpace(ExpectedSha256) ? string.Empty : $"<H>{ExpectedSha256}</H>");
 
     /// <summary>

@@ -125,6 +125,8 @@ public class ProtocolTests
         Assert.Equal(sent with { UserId = "AB0500203", ExpectedSha256 = Hash.ToUpperInvariant() }, parsed);
         Assert.False(FileDownloadRequest.TryParse((sent with { ExpectedSha256 = "abc" }).ToWireText(), out _));
         Assert.False(FileDownloadRequest.TryParse(sent.ToWireText().Replace("<Z>4096", "<Z>-1", StringComparison.Ordinal), out _));
+        // A root has two hex digits on the wire, so one above 255 is refused, not read back as another.
+        Assert.Throws<ArgumentOutOfRangeException>(() => (sent with { RootId = 0x100 }).ToWireText());
     }
 
     [Fact]
