@@ -68,13 +68,24 @@ public sealed class EmbeddedTrackerHost : IAsyncDisposable
         hostedApp.UseMeltenexTrackerProtection();
         hostedApp.MapMeltenexTrackerEndpoints();
 
-        var accounts = hostedApp.Services.GetRequiredService<TrackerAccountRegistry>();
-        // The host account is created only once; an existing account in the data directory is
-        // kept.
-        if (!accounts.Exists(options.HostUserId))
-            accounts.TryCreate(options.HostUserId, options.Nickname, out _);
+        try
+        {
+            var accounts = hostedApp.Services.GetRequiredService<TrackerAccountRegistry>();
+            // The host account is created only once; an existing account in the data directory is
+            // kept. A refused one fails the start, since the community would have no host account.
+            if (!accounts.Exists(options.HostUserId) &&
+                !accounts.TryCreate(options.HostUserId, options.Nickname, out string? error))
+                throw new ArgumentException(error, nameof(options));
 
-        await hostedApp.StartAsync(cancellationToken).ConfigureAwait(false);
+            await hostedApp.StartAsync(cancellationToken).ConfigureAwait(false);
+        }
+        catch
+        {
+            // A refused, failed or cancelled start releases the built app and its services.
+            await hostedApp.DisposeAsync().ConfigureAwait(false);
+            throw;
+        }
+
         // The app is recorded only after a successful start, so a failed start leaves IsRunning
         // false.
         app = hostedApp;
