@@ -1,10 +1,5 @@
-using System.Collections.Concurrent;
-using System.Buffers;
-using System.Buffers.Binary;
 using System.Globalization;
 using System.Net;
-using System.Net.Sockets;
-using System.Security.Cryptography;
 
 namespace Meltenex.Protocol;
 

@@ -1,7 +1,3 @@
-using System.Security.Cryptography;
-
-#pragma warning disable CA1031, CA1055, CA1508
-
 namespace Meltenex.Protocol;
 
 public sealed record PresenceMessage(
