@@ -1,6 +1,6 @@
 namespace Meltenex.Tracker;
 
 /// <summary>
-/// Release-Manifest für den Client.
+/// The release manifest for the client.
 /// </summary>
 public sealed record ClientReleaseResponse(string Version, string DownloadUrl, string Sha256);

@@ -1,6 +1,6 @@
 namespace Meltenex.Tracker;
 
 /// <summary>
-/// Payload für die HTTP-Account-Erstellung des Clients.
+/// The payload with which a client creates an account over HTTP.
 /// </summary>
 public sealed record TrackerAccountRequest(string UserId, string Nickname, string Password);

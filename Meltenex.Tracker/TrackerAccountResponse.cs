@@ -1,6 +1,6 @@
 namespace Meltenex.Tracker;
 
 /// <summary>
-/// Antwort auf eine Account-Erstellung.
+/// The answer to an account creation.
 /// </summary>
 public sealed record TrackerAccountResponse(bool Accepted, string? UserId, string? Nickname, string? Error);

@@ -1,6 +1,6 @@
 namespace Meltenex.Tracker;
 
 /// <summary>
-/// Antwort beim Validieren eines vom Client gegebenen Accountnamens.
+/// The answer to validating an account name that a client gives.
 /// </summary>
 public sealed record TrackerAccountValidationResponse(bool Registered);
