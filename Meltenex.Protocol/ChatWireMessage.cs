@@ -55,13 +55,13 @@ public sealed record ChatWireMessage(
         {
             // Split into at most two parts, so a token may itself contain '|'; with no '|' the
             // whole inside becomes the user id.
-            var value = wireText[HandshakePrefix.Length..^1].Split('|', 2);
+            var parts = wireText[HandshakePrefix.Length..^1].Split('|', 2);
             message = new ChatWireMessage(
                 ChatWireMessageKind.Handshake,
-                value[0],
+                parts[0],
                 string.Empty,
                 string.Empty,
-                value.Length == 2 ? value[1] : string.Empty);
+                parts.Length == 2 ? parts[1] : string.Empty);
             return true;
         }
 

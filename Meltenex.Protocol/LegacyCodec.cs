@@ -8,8 +8,8 @@ namespace Meltenex.Protocol;
 /// </summary>
 public static class LegacyCodec
 {
-    private const string HexA = "ABCDEF";
-    private const string HexB = "456789";
+    private const string HexLetters = "ABCDEF";
+    private const string HighDigits = "456789";
     private const string HexDigits = "0123456789ABCDEF";
     private const string DecoratedHexDigits = "ü¢¸¾ÿÞæð¿¥žåßñÐö";
 
@@ -28,9 +28,9 @@ public static class LegacyCodec
     public static string EncryptIpNumberText(string value)
     {
         var result = value;
-        for (var i = 0; i < HexA.Length; i++)
+        for (var i = 0; i < HexLetters.Length; i++)
         {
-            result = result.Replace(HexB[i], HexA[i]);
+            result = result.Replace(HighDigits[i], HexLetters[i]);
         }
 
         return result;
@@ -39,9 +39,9 @@ public static class LegacyCodec
     public static string DecryptIpNumberText(string value)
     {
         var result = value;
-        for (var i = 0; i < HexA.Length; i++)
+        for (var i = 0; i < HexLetters.Length; i++)
         {
-            result = result.Replace(HexA[i], HexB[i]);
+            result = result.Replace(HexLetters[i], HighDigits[i]);
         }
 
         return result;

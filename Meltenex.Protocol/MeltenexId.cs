@@ -29,8 +29,8 @@ public static class MeltenexId
         // The hex pair at positions 2-3 must equal the sum of the digits at positions 6 and 8, for
         // example "0B" passes only when those digits add to 11.
         int checksum = Convert.ToInt32(value.Substring(2, 2), 16);
-        int even = value[6] - '0' + (value[8] - '0');
-        return even == checksum;
+        int digitSum = value[6] - '0' + (value[8] - '0');
+        return digitSum == checksum;
     }
 
     public static string Create(string nickname)

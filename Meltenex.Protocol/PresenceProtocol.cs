@@ -101,12 +101,12 @@ public sealed record PresenceMessage(
             return false;
         }
 
-        int fields = prefix.Length;
+        int fieldsStart = prefix.Length;
         message = new PresenceMessage(
             prefix,
-            plainText[fields],
-            plainText[fields + 1],
-            plainText.Substring(fields + 2, 2),
+            plainText[fieldsStart],
+            plainText[fieldsStart + 1],
+            plainText.Substring(fieldsStart + 2, 2),
             ExtractTaggedValue(plainText, 'A'),
             ExtractTaggedValue(plainText, 'B'),
             ExtractTaggedValue(plainText, 'C'),
